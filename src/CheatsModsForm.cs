@@ -307,7 +307,7 @@ internal sealed class CheatsModsForm : Form
     private bool LanguageDirty =>
         pickedRoms.Count > 0 || SelectedLanguage != savedLanguage.Selected;
 
-    private static void DrawSectionTab(TabControl tabs, DrawItemEventArgs e)
+    internal static void DrawSectionTab(TabControl tabs, DrawItemEventArgs e)
     {
         var selected = tabs.SelectedIndex == e.Index;
         // In high-contrast mode, system colours replace the custom palette.

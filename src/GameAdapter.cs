@@ -291,8 +291,8 @@ public sealed class GameAdapter(string? dataRoot = null)
         // The revision is checked again just before commit to catch a change made after the first
         // check. The profile store is written only after the native store commits.
         NativeSettings.Apply(current, native,
-            beforeCommit: () => { if (ReadSettings(profile).Revision != expectedRevision) throw new SettingsConflictException(); },
-            afterStoreCommit: () => base.Store(profile).Write(paths, stored.Revision));
+            validate: () => { if (ReadSettings(profile).Revision != expectedRevision) throw new SettingsConflictException(); },
+            commitPaths: () => base.Store(profile).Write(paths, stored.Revision));
         // These files are written only after Apply succeeds, so a conflict or failure there leaves
         // them untouched.
         if (promptsChanged) NativeModSettings.ApplyPrompts(engine, prompts);

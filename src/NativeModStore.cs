@@ -5,7 +5,7 @@ using System.Text.Json.Nodes;
 using Companion.Launcher.Core;
 
 public sealed record NativeModField(string Package, string Feature, string ValueKey, OptionDefinition Option);
-public sealed record NativeModSnapshot(Dictionary<string, JsonElement> Values, string Revision, IReadOnlySet<string> Available);
+public sealed record NativeModSnapshot(Dictionary<string, JsonElement> Values, string Revision, ISet<string> Available);
 
 internal static class RunningImage
 {

@@ -93,7 +93,7 @@ public static partial class SoundtrackService
                 {
                     cancel.ThrowIfCancellationRequested();
                     var input = pair.Value;
-                    await using var stream = input.Open();
+                    using var stream = input.Open();
                     var header = new byte[8];
                     await stream.ReadExactlyAsync(header, cancel).ConfigureAwait(false);
                     if (!header.AsSpan(0, 4).SequenceEqual("MSU1"u8)) throw new InvalidDataException("Invalid MSU1 header: " + input.Name);
@@ -110,7 +110,7 @@ public static partial class SoundtrackService
                 CreditFile? credit = null;
                 if (credits.Length == 1)
                 {
-                    await using var stream = credits[0].Open();
+                    using var stream = credits[0].Open();
                     var sha = await CopyAsync(stream, [], credits[0].Size, Path.Combine(stage, CreditsName),
                         copied => progress?.Report(new("Preserving credits", CreditsName, completed + copied, total, verified.Count, tracks.Count)), cancel).ConfigureAwait(false);
                     credit = new(CreditsName, credits[0].Size, sha);
@@ -172,6 +172,38 @@ public static partial class SoundtrackService
             if (status.Result is not null && status.IsValid) result.Add(status.Result);
         }
         return result;
+    }
+
+    /// <summary>Verifies an installed pack against the receipt its import wrote: every file it
+    /// lists with its size and SHA-256, no unlisted track, and the folder named by its content.</summary>
+    public static async Task<SoundtrackStatus> InspectInstalledAsync(string folder, CancellationToken cancellationToken)
+    {
+        RejectLinks(folder);
+        var receiptPath = Path.Combine(folder, ReceiptName);
+        if (!File.Exists(receiptPath)) return new(false, "The pack has no import receipt.");
+        Receipt? receipt;
+        try { receipt = JsonSerializer.Deserialize<Receipt>(File.ReadAllText(receiptPath), Json); }
+        catch (JsonException) { return new(false, "The pack's import receipt is unreadable."); }
+        if (receipt?.FormatVersion != 1 || receipt.Tracks is null || receipt.ContentId is null) return new(false, "Unsupported soundtrack import receipt.");
+        if (receipt.ContentId != Path.GetFileName(folder) || ContentId(receipt.Tracks, receipt.Credits) != receipt.ContentId)
+            return new(false, "The pack's receipt does not match its folder.");
+        var files = receipt.Tracks.Select(t => (Name: $"gaia-{t.Number}.pcm", t.Size, t.Sha256)).ToList();
+        if (Directory.EnumerateFiles(folder).Any(f => f.EndsWith(".pcm", StringComparison.OrdinalIgnoreCase) && files.All(x => x.Name != Path.GetFileName(f))))
+            return new(false, "The pack holds PCM tracks its receipt does not list.");
+        if (receipt.Credits is { } credits) files.Add((CreditsName, credits.Size, credits.Sha256));
+        foreach (var (name, size, sha) in files)
+        {
+            var path = Path.Combine(folder, name);
+            RejectLinks(path);
+            if (!File.Exists(path) || new FileInfo(path).Length != size) return new(false, name + " is missing or changed since import.");
+            using var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
+            using var input = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 1 << 18, true);
+            var buffer = new byte[1 << 18];
+            for (int read; (read = await input.ReadAsync(buffer, cancellationToken).ConfigureAwait(false)) > 0;) hash.AppendData(buffer, 0, read);
+            if (Convert.ToHexString(hash.GetHashAndReset()).ToLowerInvariant() != sha) return new(false, name + " is missing or changed since import.");
+        }
+        return new(true, $"Verified {receipt.Tracks.Length} tracks.",
+            new(folder, "gaia", receipt.Tracks.Length, files.Sum(x => x.Size), receipt.ContentId, receipt.CatalogId));
     }
 
     private static List<Input> ZipInputs(ZipArchive zip)
@@ -263,7 +295,7 @@ public static partial class SoundtrackService
     {
         using var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
         // CreateNew fails instead of overwriting if the staging file already exists.
-        await using var output = new FileStream(destination, FileMode.CreateNew, FileAccess.Write, FileShare.None, 1 << 18, true);
+        using var output = new FileStream(destination, FileMode.CreateNew, FileAccess.Write, FileShare.None, 1 << 18, true);
         await output.WriteAsync(prefix, cancel).ConfigureAwait(false);
         hash.AppendData(prefix);
         long done = prefix.Length;

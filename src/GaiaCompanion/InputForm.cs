@@ -3,6 +3,417 @@ using System.Runtime.Versioning;
 
 namespace GaiaCompanion;
 
+/// <summary>The Controls window: each player's keyboard and controller bindings, and the
+/// shortcuts, read from and saved to keybinds.ini and config.ini beside the game.</summary>
+internal sealed class InputForm : Form
+{
+    private static readonly Color Background = ColorTranslator.FromHtml("#101A23");
+    private static readonly Color Surface = ColorTranslator.FromHtml("#1B2B37");
+    private static readonly Color Accent = ColorTranslator.FromHtml("#D7B46A");
+    private static readonly Color TextColor = ColorTranslator.FromHtml("#F2EBDD");
+    private static readonly Color Muted = ColorTranslator.FromHtml("#A7B5BD");
+
+    private static readonly string[] Devices = ["Keyboard and controller", "Controller", "Keyboard", "Neither"];
+
+    private readonly InputFiles files;
+    private readonly PadStyle style;
+    private readonly TabControl tabs;
+    private readonly TextBox status = new();
+    // Each row puts the model's current bindings into its controls.
+    private readonly List<Action> rows = new();
+    private readonly List<string> warnings = new();
+    private InputModel saved = InputModel.Defaults();
+    private InputModel model = InputModel.Defaults();
+    private bool syncing;
+
+    internal InputForm(string engineDirectory, PadStyle style, float scale = 1f)
+    {
+        files = new InputFiles(engineDirectory);
+        this.style = style;
+        Text = "Illusion of Gaia · Controls";
+        BackColor = Background;
+        ForeColor = TextColor;
+        Font = new Font("Segoe UI", 11F * scale);
+        // Every size below follows the font, as in CaptureForm.
+        AutoScaleMode = AutoScaleMode.None;
+        StartPosition = FormStartPosition.CenterParent;
+        var u = Font.Height;
+        var area = Screen.PrimaryScreen?.WorkingArea.Size ?? new Size(u * 48, u * 40);
+        ClientSize = new Size(Math.Min(u * 48, area.Width), Math.Min(u * 40, area.Height));
+
+        tabs = new TabControl
+        {
+            Dock = DockStyle.Fill,
+            DrawMode = TabDrawMode.OwnerDrawFixed,
+            SizeMode = TabSizeMode.Fixed,
+            ItemSize = new Size(u * 9, u * 2),
+            AccessibleName = "Controls sections"
+        };
+        tabs.DrawItem += (_, e) => CheatsModsForm.DrawSectionTab(tabs, e);
+        tabs.SelectedIndexChanged += (_, _) => tabs.Invalidate();
+        tabs.TabPages.Add(PlayerPage(0));
+        tabs.TabPages.Add(PlayerPage(1));
+        tabs.TabPages.Add(ShortcutsPage());
+
+        var header = new Label { Text = "Controls", Dock = DockStyle.Top, Height = u * 2, Font = new Font(Font.FontFamily, Font.Size * 1.6f, FontStyle.Bold), ForeColor = Accent, Padding = new Padding(u, 0, 0, 0), UseMnemonic = false };
+        status.ReadOnly = true;
+        status.Multiline = true;
+        status.Dock = DockStyle.Bottom;
+        status.Height = u * 3;
+        status.BorderStyle = BorderStyle.None;
+        status.BackColor = Background;
+        status.ForeColor = Muted;
+        status.AccessibleName = "Controls status";
+        var actions = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = u * 5 / 2, FlowDirection = FlowDirection.RightToLeft, WrapContents = false, Padding = new Padding(0, u / 4, 0, 0) };
+        actions.Controls.Add(MakeButton("Close", Close, false, Font));
+        actions.Controls.Add(MakeButton("Save", Save, true, Font));
+        actions.Controls.Add(MakeButton("Revert", Reload, false, Font));
+        actions.Controls.Add(MakeButton("Export…", Export, false, Font));
+        actions.Controls.Add(MakeButton("Import…", Import, false, Font));
+        // Fill goes in first so the docked edges are laid out before it.
+        Controls.Add(tabs);
+        Controls.Add(header);
+        Controls.Add(status);
+        Controls.Add(actions);
+        Reload();
+    }
+
+    private TabPage PlayerPage(int player)
+    {
+        var u = Font.Height;
+        var page = new TabPage("Player " + (player + 1)) { BackColor = Background, ForeColor = TextColor };
+        var body = new Panel { Dock = DockStyle.Fill, AutoScroll = true };
+        page.Controls.Add(body);
+        var y = u / 2;
+        ComboBox Choice(string label, IEnumerable<string> items, Action<int> chosen)
+        {
+            body.Controls.Add(RowLabel(label, y, u * 10));
+            var combo = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, FlatStyle = FlatStyle.Flat, BackColor = Surface, ForeColor = TextColor, Location = new Point(u * 11, y), Width = u * 18, AccessibleName = $"Player {player + 1} {label}" };
+            combo.Items.AddRange(items.ToArray<object>());
+            combo.SelectedIndexChanged += (_, _) => { if (!syncing && combo.SelectedIndex >= 0) chosen(combo.SelectedIndex); };
+            body.Controls.Add(combo);
+            y += u * 2;
+            return combo;
+        }
+        var device = Choice("Device", Devices, index => { model.SetDevice(player, index); Refresh(""); });
+        rows.Add(() => device.SelectedIndex = model.Device(player));
+        foreach (var presets in new[] { InputPresets.Keyboard, InputPresets.Controller })
+        {
+            var combo = Choice(presets == InputPresets.Keyboard ? "Keyboard preset" : "Controller preset",
+                ["Choose a preset…", .. presets.Select(p => p.Name)], index =>
+                {
+                    if (index == 0) return;
+                    InputPresets.Apply(model, player, presets[index - 1]);
+                    Refresh(presets[index - 1].Name + " applied. " + presets[index - 1].Description);
+                });
+            rows.Add(() => combo.SelectedIndex = 0);
+        }
+        y += u / 2;
+        body.Controls.Add(RowLabel("Button", y, u * 10, Muted));
+        body.Controls.Add(RowLabel("Keyboard", y, u * 10, Muted, u * 11));
+        body.Controls.Add(RowLabel("Controller", y, u * 10, Muted, u * 26));
+        y += u * 2;
+        foreach (var button in Enum.GetValues(typeof(SnesButton)).Cast<SnesButton>())
+        {
+            body.Controls.Add(RowLabel(button.ToString(), y, u * 10));
+            var key = BindingRow(body, BindingSlot.Key(player, button), 0, y, u * 11);
+            var pad = BindingRow(body, BindingSlot.PadButton(player, button), 0, y, u * 26);
+            rows.Add(() =>
+            {
+                key.Text = KeyCatalog.ByName(model.Keys[player][(int)button])?.Label ?? model.Keys[player][(int)button];
+                pad.Text = PadCatalog.Label(model.Pad[player][(int)button], style);
+            });
+            y += u * 2;
+        }
+        return page;
+    }
+
+    private TabPage ShortcutsPage()
+    {
+        var u = Font.Height;
+        var page = new TabPage("Shortcuts") { BackColor = Background, ForeColor = TextColor };
+        var body = new Panel { Dock = DockStyle.Fill, AutoScroll = true };
+        page.Controls.Add(body);
+        var y = u / 2;
+        body.Controls.Add(RowLabel("Shortcut", y, u * 12, Muted));
+        body.Controls.Add(RowLabel("Keyboard (click to add)", y, u * 14, Muted, u * 13));
+        body.Controls.Add(RowLabel("Controller", y, u * 10, Muted, u * 33));
+        y += u * 2;
+        foreach (var definition in HotkeyCatalog.All)
+        {
+            var id = HotkeyCatalog.Id(definition);
+            var slot = BindingSlot.Hotkey(id);
+            body.Controls.Add(RowLabel(definition.Label, y, u * 12));
+            // A slotted shortcut holds one chord, which a new one replaces; a whole row collects them.
+            var keys = BindingRow(body, slot, -1, y, u * 13, u * 11);
+            var clear = MakeButton("Clear", () =>
+            {
+                InputRules.Set(model, slot, "", model.Hotkeys[id].Count - 1);
+                Refresh("");
+            }, false, Font);
+            clear.Location = new Point(u * 27, y);
+            clear.AccessibleName = definition.Label + " clear one chord";
+            body.Controls.Add(clear);
+            var pad = BindingRow(body, BindingSlot.PadHotkey(id), 0, y, u * 33);
+            rows.Add(() =>
+            {
+                keys.Text = model.Hotkeys[id].Count == 0 ? "None" : string.Join(", ", model.Hotkeys[id]);
+                clear.Enabled = model.Hotkeys[id].Count > 0;
+                pad.Text = PadCatalog.Label(model.PadHotkeys[id], style);
+            });
+            y += u * 2;
+        }
+        return page;
+    }
+
+    /// <summary>A binding's button, which captures, and its "…" button, which picks from a list.
+    /// An index below 0 appends to a shortcut's chords.</summary>
+    private Button BindingRow(Panel body, BindingSlot slot, int index, int y, int x, int width = 0)
+    {
+        var u = Font.Height;
+        var bind = MakeButton("", () => CaptureBinding(slot, index), false, Font);
+        bind.Bounds = new Rectangle(x, y, width > 0 ? width : u * 11, bind.Height);
+        bind.AccessibleName = slot.Describe(style);
+        var pick = MakeButton("…", () => PickBinding(slot, index), false, Font);
+        pick.Bounds = new Rectangle(bind.Right + u / 4, y, u * 2, bind.Height);
+        pick.AccessibleName = slot.Describe(style) + " pick from list";
+        body.Controls.Add(bind);
+        body.Controls.Add(pick);
+        return bind;
+    }
+
+    private Label RowLabel(string text, int y, int width, Color? color = null, int x = 0) =>
+        new() { Text = text, Location = new Point(x + Font.Height / 2, y + Font.Height / 4), Size = new Size(width - Font.Height / 2, Font.Height * 3 / 2), ForeColor = color ?? TextColor, UseMnemonic = false, AutoEllipsis = true };
+
+    private int Index(BindingSlot slot, int index) => index >= 0 ? index : model.Hotkeys[slot.HotkeyId].Count;
+
+    private void CaptureBinding(BindingSlot slot, int index)
+    {
+        using var capture = new CaptureForm(slot.Describe(style), slot.Kind is "pad" or "padhotkey", slot.Kind == "hotkey", slot.Player, style, Font);
+        var answer = capture.ShowDialog(this);
+        // OK sets, Abort (Clear, Backspace or Delete) clears, and Cancel keeps what was there.
+        if (answer == DialogResult.OK) Bind(slot, capture.Binding!, Index(slot, index));
+        else if (answer == DialogResult.Abort) Bind(slot, "", index >= 0 ? index : 0);
+    }
+
+    private void PickBinding(BindingSlot slot, int index)
+    {
+        List<(string Id, string Label)> items = slot.Kind switch
+        {
+            "pad" or "padhotkey" => [("", "None"), .. PadCatalog.Names.Select(n => (n, PadCatalog.Label(n, style)))],
+            "hotkey" => [.. KeyCatalog.All.Where(k => k.Hotkey is not null).Select(k => (k.Hotkey!, k.Label))],
+            _ => [("None", "None"), .. KeyCatalog.All.Select(k => (k.Name, k.Label)), .. KeyCatalog.MouseNames.Select(m => (m, m))],
+        };
+        using var pick = new PickForm(slot.Describe(style), items, InputRules.Get(model, slot, Math.Max(0, index)), Font);
+        if (pick.ShowDialog(this) == DialogResult.OK) Bind(slot, pick.Value!, Index(slot, index));
+    }
+
+    /// <summary>Writes a binding, asking first how to settle a conflict: Swap, Replace or Cancel.</summary>
+    internal void Bind(BindingSlot slot, string binding, int index = 0)
+    {
+        var conflicts = InputRules.Conflicts(model, slot, binding);
+        if (conflicts.Count == 0) InputRules.Set(model, slot, binding, index);
+        else
+        {
+            var shown = slot.Kind is "pad" or "padhotkey" ? PadCatalog.Label(binding, style) : binding;
+            using var ask = new ConflictForm($"{shown} is already used by {string.Join(", ", conflicts.Select(c => c.Describe(style)))}.",
+                conflicts.Any(c => InputRules.SameFamily(c, slot)), Font);
+            switch (ask.ShowDialog(this))
+            {
+                case DialogResult.Yes: InputRules.Swap(model, slot, binding, index); break;
+                case DialogResult.No: InputRules.Replace(model, slot, binding, index); break;
+                default: return;
+            }
+        }
+        Refresh("");
+    }
+
+    private void Refresh(string message)
+    {
+        syncing = true;
+        try { rows.ForEach(row => row()); }
+        finally { syncing = false; }
+        var shared = InputRules.SharedKeyboardKeys(model);
+        status.Text = string.Join(Environment.NewLine, new[] { message }
+            .Concat(shared.Count == 0 ? [] : ["Both players use the same keys for " + string.Join(", ", shared) + "."])
+            .Concat(warnings).Where(x => x.Length > 0));
+    }
+
+    private void Reload()
+    {
+        warnings.Clear();
+        try
+        {
+            saved = files.Load(warnings);
+            model = saved.Clone();
+            Refresh("Bindings loaded from " + files.Directory + ".");
+        }
+        catch (Exception error) { Refresh(error.Message); }
+    }
+
+    private void Save()
+    {
+        try
+        {
+            var written = files.Save(saved, model);
+            Reload();
+            Refresh($"Saved {written} value{(written == 1 ? "" : "s")} to keybinds.ini and config.ini.");
+        }
+        catch (Exception error) { Refresh("Could not save: " + error.Message); }
+    }
+
+    private void Import()
+    {
+        using var dialog = new OpenFileDialog { Title = "Import bindings", Filter = "Bindings profile (*.json)|*.json", CheckFileExists = true };
+        if (dialog.ShowDialog(this) == DialogResult.OK) ImportFrom(dialog.FileName);
+    }
+
+    internal void ImportFrom(string path)
+    {
+        try
+        {
+            model = InputProfile.Import(File.ReadAllText(path), model);
+            Refresh("Imported " + Path.GetFileName(path) + ". Save to use it.");
+        }
+        catch (Exception error) { Refresh("Could not import: " + error.Message); }
+    }
+
+    private void Export()
+    {
+        using var dialog = new SaveFileDialog { Title = "Export bindings", Filter = "Bindings profile (*.json)|*.json", FileName = "controls.json" };
+        if (dialog.ShowDialog(this) == DialogResult.OK) ExportTo(dialog.FileName);
+    }
+
+    internal void ExportTo(string path)
+    {
+        try
+        {
+            File.WriteAllText(path, InputProfile.Export(model));
+            Refresh("Exported to " + Path.GetFileName(path) + ".");
+        }
+        catch (Exception error) { Refresh("Could not export: " + error.Message); }
+    }
+
+    internal static Button MakeButton(string text, Action action, bool primary, Font font)
+    {
+        var u = font.Height;
+        var button = new Button
+        {
+            Text = text,
+            Font = new Font(font, FontStyle.Bold),
+            Size = new Size(TextRenderer.MeasureText(text, new Font(font, FontStyle.Bold)).Width + u * 2, u * 2),
+            FlatStyle = FlatStyle.Flat,
+            BackColor = primary ? Accent : Surface,
+            ForeColor = primary ? Background : TextColor,
+            Margin = new Padding(0, 0, u / 2, 0),
+            Cursor = Cursors.Hand,
+            UseMnemonic = false
+        };
+        button.FlatAppearance.BorderColor = primary ? Accent : Color.FromArgb(64, 81, 92);
+        button.Click += (_, _) => action();
+        return button;
+    }
+
+    private static PadStyle StyleOf(string prompts) => prompts == "snes" ? PadStyle.Nintendo : PadStyle.Xbox;
+
+    internal static void AddLauncherButton(LauncherForm form, LauncherController controller)
+    {
+        FlowLayoutPanel actionBar = Descendants(form)
+            .OfType<FlowLayoutPanel>()
+            .Single(panel => panel.Controls.OfType<Button>()
+                .Any(button => button.AccessibleName == "Play"));
+        Button play = actionBar.Controls.OfType<Button>().First();
+        Button controls = new()
+        {
+            Text = "Controls",
+            Name = "gaia.controls",
+            AccessibleName = "Controls",
+            Width = play.Width,
+            Height = play.Height,
+            Margin = play.Margin,
+            Font = play.Font,
+            FlatStyle = FlatStyle.Flat,
+            BackColor = actionBar.BackColor,
+            ForeColor = ColorTranslator.FromHtml(controller.Definition.Theme.Muted),
+            Cursor = Cursors.Hand,
+            UseMnemonic = false,
+        };
+        controls.FlatAppearance.BorderColor = actionBar.BackColor;
+        controls.FlatAppearance.MouseOverBackColor = ColorTranslator.FromHtml(controller.Definition.Theme.Surface);
+        controls.Click += (_, _) =>
+        {
+            try
+            {
+                if (controller.HasChanges)
+                {
+                    throw new InvalidOperationException("Apply or Revert your settings before opening Controls.");
+                }
+
+                string executable = controller.Snapshot.Values["engine.path"].GetString() ?? "";
+                if (!Path.IsPathFullyQualified(executable) || !File.Exists(executable))
+                {
+                    throw new InvalidOperationException("Set the game program on the Game page, then Apply.");
+                }
+
+                if (NativeModSettings.IsEngineRunning(executable))
+                {
+                    throw new InvalidOperationException("Close the game before changing its controls. It reads them when it starts.");
+                }
+
+                using InputForm input = new(Path.GetDirectoryName(executable)!, StyleOf(controller.Snapshot.Values["input.prompts"].GetString() ?? "auto")) { Icon = form.Icon };
+                input.ShowDialog(form);
+            }
+            catch (Exception error)
+            {
+                MessageBox.Show(form, error.Message, "Could not open Controls", MessageBoxButtons.OK, MessageBoxIcon.Information);
+            }
+        };
+        actionBar.Controls.Add(controls);
+    }
+
+    private static IEnumerable<Control> Descendants(Control root) =>
+        root.Controls.Cast<Control>().SelectMany(child => new[] { child }.Concat(Descendants(child)));
+
+    /// <summary>Saves a PNG of each tab at this scale and returns a message for each visible
+    /// control that its parent clips or that overlaps a visible sibling.</summary>
+    internal static IEnumerable<string> RenderSmoke(string executable, string outputDirectory, float scale, string prompts)
+    {
+        Directory.CreateDirectory(outputDirectory);
+        using var form = new InputForm(Path.GetDirectoryName(Path.GetFullPath(executable))!, StyleOf(prompts), scale)
+        {
+            StartPosition = FormStartPosition.Manual,
+            Location = Point.Empty
+        };
+        form.Show();
+        var failures = new List<string>();
+        for (var i = 0; i < form.tabs.TabCount; i++)
+        {
+            form.tabs.SelectedIndex = i;
+            var name = form.tabs.TabPages[i].Text.Replace(' ', '-').ToLowerInvariant();
+            LauncherForm.Capture(form, Path.Combine(outputDirectory, $"controls-{scale * 100:0}-{name}.png"));
+            failures.AddRange(Layout(form, $"{scale * 100:0}% {form.tabs.TabPages[i].Text}"));
+        }
+        form.Close();
+        return failures;
+    }
+
+    private static IEnumerable<string> Layout(Control parent, string where)
+    {
+        var shown = parent.Controls.Cast<Control>().Where(c => c.Visible).ToList();
+        foreach (var child in shown)
+        {
+            if (!parent.DisplayRectangle.Contains(child.Bounds))
+                yield return $"{where}: {Describe(child)} is clipped by {Describe(parent)}";
+            foreach (var sibling in shown.Skip(shown.IndexOf(child) + 1).Where(s => s.Bounds.IntersectsWith(child.Bounds)))
+                yield return $"{where}: {Describe(child)} overlaps {Describe(sibling)}";
+            foreach (var failure in Layout(child, where)) yield return failure;
+        }
+    }
+
+    private static string Describe(Control control) =>
+        $"{control.GetType().Name} '{control.AccessibleName ?? control.Text}'";
+}
+
 /// <summary>Waits for the next key, or controller button, to bind. Esc cancels, Backspace or
 /// Delete clears, and the form closes itself after ten seconds.</summary>
 internal sealed class CaptureForm : Form
