@@ -390,14 +390,14 @@ internal sealed class InputForm : Form
         {
             form.tabs.SelectedIndex = i;
             var name = form.tabs.TabPages[i].Text.Replace(' ', '-').ToLowerInvariant();
-            LauncherForm.Capture(form, Path.Combine(outputDirectory, $"controls-{scale * 100:0}-{name}.png"));
-            failures.AddRange(Layout(form, $"{scale * 100:0}% {form.tabs.TabPages[i].Text}"));
+            LauncherForm.SaveScreenshot(form, Path.Combine(outputDirectory, $"controls-{scale * 100:0}-{name}.png"));
+            failures.AddRange(LayoutFailures(form, $"{scale * 100:0}% {form.tabs.TabPages[i].Text}"));
         }
         form.Close();
         return failures;
     }
 
-    private static IEnumerable<string> Layout(Control parent, string where)
+    private static IEnumerable<string> LayoutFailures(Control parent, string where)
     {
         var shown = parent.Controls.Cast<Control>().Where(c => c.Visible).ToList();
         foreach (var child in shown)
@@ -406,7 +406,7 @@ internal sealed class InputForm : Form
                 yield return $"{where}: {Describe(child)} is clipped by {Describe(parent)}";
             foreach (var sibling in shown.Skip(shown.IndexOf(child) + 1).Where(s => s.Bounds.IntersectsWith(child.Bounds)))
                 yield return $"{where}: {Describe(child)} overlaps {Describe(sibling)}";
-            foreach (var failure in Layout(child, where)) yield return failure;
+            foreach (var failure in LayoutFailures(child, where)) yield return failure;
         }
     }
 

@@ -1,5 +1,4 @@
 using System.Text.Json;
-using Companion.Launcher.Core;
 
 public class CoreTests
 {

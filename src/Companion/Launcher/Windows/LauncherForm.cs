@@ -301,14 +301,14 @@ public sealed class LauncherForm : Form
         {
             ShowPage(i);
             files.Add(Path.Combine(directory, $"{i + 1:00}-{pages[i].Name.ToLowerInvariant()}.png"));
-            Capture(this, files[i]);
+            SaveScreenshot(this, files[i]);
         }
         return files;
     }
 
     /// <summary>Saves the window as it stands on screen: Mono's DrawToBitmap paints a control
     /// without its children.</summary>
-    internal static void Capture(Form form, string file)
+    internal static void SaveScreenshot(Form form, string file)
     {
         for (var i = 0; i < 6; i++)
         {
