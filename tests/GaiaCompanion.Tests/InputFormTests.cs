@@ -1,0 +1,65 @@
+public class InputFormTests
+{
+    private readonly string engine = Support.Engine();
+
+    private static IEnumerable<Control> All(Control root) => root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
+
+    private static Button Named(Control form, string name) => All(form).OfType<Button>().Single(b => b.AccessibleName == name);
+
+    /// <summary>Picks the entry with this label in the list window, as arrows and Use do.</summary>
+    private static void Pick(string label) => Support.Answer<PickForm>(pick =>
+    {
+        var list = All(pick).OfType<ListBox>().Single();
+        list.SelectedIndex = list.Items.IndexOf(label);
+        All(pick).OfType<Button>().Single(b => b.Text == "Use").PerformClick();
+    });
+
+    [Fact]
+    public void AKeyAnotherButtonHoldsIsSwappedAndSavedIntoKeybindsIni() => Support.Ui(() =>
+    {
+        using var form = new InputForm(engine, PadStyle.Xbox);
+        form.Show();
+        Pick("Z");
+        Support.Answer<ConflictForm>(ask => All(ask).OfType<Button>().Single(b => b.Text == "Swap").PerformClick());
+        Named(form, "Player 1 A (keyboard) pick from list").PerformClick();
+        Assert.Equal(("Z", "X"), (Named(form, "Player 1 A (keyboard)").Text, Named(form, "Player 1 B (keyboard)").Text));
+        All(form).OfType<Button>().Single(b => b.Text == "Save").PerformClick();
+        var keybinds = File.ReadAllText(Path.Combine(engine, "keybinds.ini"));
+        Assert.Contains("[player1]\na       = Z\nb       = X\n", keybinds);
+        Assert.Contains("[player2]\na       = X\nb       = Z\n", keybinds);
+    });
+
+    [Fact]
+    public void AControllerButtonChosenFromTheListIsSavedIntoConfigIni() => Support.Ui(() =>
+    {
+        using var form = new InputForm(engine, PadStyle.Nintendo);
+        form.Show();
+        Pick("ZL");
+        Named(form, "Player 1 L (controller) pick from list").PerformClick();
+        Assert.Equal("ZL", Named(form, "Player 1 L (controller)").Text);
+        All(form).OfType<Button>().Single(b => b.Text == "Save").PerformClick();
+        Assert.Contains("Controls = DpadUp, DpadDown, DpadLeft, DpadRight, Back, Start, B, A, Y, X, L2, R1\n", File.ReadAllText(Path.Combine(engine, "config.ini")));
+    });
+
+    [Fact]
+    public void ImportRestoresWhatWasExported() => Support.Ui(() =>
+    {
+        using var form = new InputForm(engine, PadStyle.Xbox);
+        form.Show();
+        var profile = Path.Combine(engine, "controls.json");
+        form.ExportTo(profile);
+        form.Bind(BindingSlot.Key(1, SnesButton.Start), "Q");
+        Assert.Equal("Q", Named(form, "Player 2 Start (keyboard)").Text);
+        form.ImportFrom(profile);
+        Assert.Equal("Enter", Named(form, "Player 2 Start (keyboard)").Text);
+    });
+
+    [Fact]
+    public void TheWindowHasNoClippedOrOverlappingControlsAtAnyScale() => Support.Ui(() =>
+    {
+        var folder = Support.Scratch();
+        foreach (var scale in new[] { 1f, 1.5f, 2f })
+            Assert.Empty(InputForm.RenderSmoke(Path.Combine(engine, "babel-recomp.exe"), folder, scale, "snes"));
+        Assert.Equal(9, Directory.GetFiles(folder, "*.png").Length);
+    });
+}
