@@ -44,9 +44,11 @@ public static class KeyCatalog
 
     public static KeyInfo? ByName(string name) => All.FirstOrDefault(k => k.Name.Equals(name?.Trim(), StringComparison.OrdinalIgnoreCase));
 
-    /// <summary>The scan code decides; the virtual key answers when the scan code is unknown.</summary>
-    public static KeyInfo? FromScan(int scan, bool extended, int virtualKey) =>
-        All.FirstOrDefault(k => k.Scan == scan && k.Extended == extended) ?? All.FirstOrDefault(k => k.VirtualKey == virtualKey);
+    /// <summary>The scan code decides; the virtual key answers when the scan code is unknown.
+    /// Mono passes X11 key codes where Windows passes scan codes, so there the virtual key decides.</summary>
+    public static KeyInfo? FromScan(int scan, bool extended, int virtualKey) => OperatingSystem.IsWindows()
+        ? All.FirstOrDefault(k => k.Scan == scan && k.Extended == extended) ?? All.FirstOrDefault(k => k.VirtualKey == virtualKey)
+        : All.FirstOrDefault(k => k.VirtualKey == virtualKey);
 
     /// <summary>A key or mouse button in the table's spelling; "None" stays "None"; unknown is null.</summary>
     public static string? NormalizeBinding(string binding) =>

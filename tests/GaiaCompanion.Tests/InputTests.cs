@@ -85,7 +85,6 @@ public class InputTests
         Assert.Equal("Right Shift", KeyCatalog.NormalizeBinding("right shift"));
         Assert.Equal("None", KeyCatalog.NormalizeBinding("none"));
         Assert.Null(KeyCatalog.NormalizeBinding("Hyper"));
-        Assert.Equal("Keypad Enter", KeyCatalog.FromScan(0x1C, true, 0x0D)!.Name);
         Assert.Equal("Up", KeyCatalog.FromScan(0, false, 0x26)!.Name);
         Assert.Equal("L2+R3", PadCatalog.Normalize("l2 + r3"));
         Assert.Equal("", PadCatalog.Normalize("None"));

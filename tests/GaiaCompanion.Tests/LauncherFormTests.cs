@@ -59,6 +59,23 @@ public class LauncherFormTests
     });
 
     [Fact]
+    public void ASettingChangedElsewhereIsReloadedWhenTheWindowIsActivated() => Support.Ui(() =>
+    {
+        var (controller, form) = Start();
+        using (form)
+        {
+            typeof(Program).GetMethod("ReloadWhenReturning", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!
+                .Invoke(null, [form, controller]);
+            var config = Path.Combine(engine, "config.ini");
+            File.WriteAllText(config, File.ReadAllText(config).Replace("Volume = 100", "Volume = 30"));
+            typeof(Form).GetMethod("OnActivated", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
+                .Invoke(form, [EventArgs.Empty]);
+            Assert.Equal(30, Support.Find<NumericUpDown>(form, "audio.volume").Value);
+            Assert.Contains("Settings reloaded.", Status(form));
+        }
+    });
+
+    [Fact]
     public void PlayRefusesUnappliedEditsAndAnUnverifiedRom() => Support.Ui(() =>
     {
         var (_, form) = Start();

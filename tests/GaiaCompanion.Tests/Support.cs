@@ -26,18 +26,30 @@ internal static class Support
         return target;
     }
 
-    /// <summary>Runs a window test on a single-threaded-apartment thread of its own.</summary>
+    private static readonly System.Collections.Concurrent.BlockingCollection<Action> Queue = StartUiThread();
+
+    /// <summary>One single-threaded-apartment thread runs every window test: Mono posts the
+    /// windows' async continuations to the first thread that made a window.</summary>
+    private static System.Collections.Concurrent.BlockingCollection<Action> StartUiThread()
+    {
+        var queue = new System.Collections.Concurrent.BlockingCollection<Action>();
+        var thread = new Thread(() => { foreach (var action in queue.GetConsumingEnumerable()) action(); }) { IsBackground = true };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        return queue;
+    }
+
     internal static void Ui(Action test)
     {
         ExceptionDispatchInfo? failure = null;
-        var thread = new Thread(() =>
+        using var done = new ManualResetEventSlim();
+        Queue.Add(() =>
         {
             try { test(); }
             catch (Exception error) { failure = ExceptionDispatchInfo.Capture(error); }
+            finally { done.Set(); }
         });
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        thread.Join();
+        done.Wait();
         failure?.Throw();
     }
 
