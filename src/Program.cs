@@ -168,7 +168,7 @@ internal static class Program
     /// <summary>
     /// Walks the tree depth-first, parent before children, and yields lazily.
     /// </summary>
-    private static IEnumerable<Control> Descendants(Control root)
+    internal static IEnumerable<Control> Descendants(Control root)
     {
         foreach (Control child in root.Controls)
         {

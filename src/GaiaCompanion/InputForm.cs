@@ -318,7 +318,7 @@ internal sealed class InputForm : Form
 
     internal static void AddLauncherButton(LauncherForm form, LauncherController controller)
     {
-        FlowLayoutPanel actionBar = Descendants(form)
+        FlowLayoutPanel actionBar = Program.Descendants(form)
             .OfType<FlowLayoutPanel>()
             .Single(panel => panel.Controls.OfType<Button>()
                 .Any(button => button.AccessibleName == "Play"));
@@ -370,9 +370,6 @@ internal sealed class InputForm : Form
         };
         actionBar.Controls.Add(controls);
     }
-
-    private static IEnumerable<Control> Descendants(Control root) =>
-        root.Controls.Cast<Control>().SelectMany(child => new[] { child }.Concat(Descendants(child)));
 
     /// <summary>Saves a PNG of each tab at this scale and returns a message for each visible
     /// control that its parent clips or that overlaps a visible sibling.</summary>

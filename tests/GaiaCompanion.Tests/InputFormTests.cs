@@ -2,16 +2,14 @@ public class InputFormTests
 {
     private readonly string engine = Support.Engine();
 
-    private static IEnumerable<Control> All(Control root) => root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
-
-    private static Button Named(Control form, string name) => All(form).OfType<Button>().Single(b => b.AccessibleName == name);
+    private static Button Named(Control form, string name) => Program.Descendants(form).OfType<Button>().Single(b => b.AccessibleName == name);
 
     /// <summary>Picks the entry with this label in the list window, as arrows and Use do.</summary>
     private static void Pick(string label) => Support.Answer<PickForm>(pick =>
     {
-        var list = All(pick).OfType<ListBox>().Single();
+        var list = Program.Descendants(pick).OfType<ListBox>().Single();
         list.SelectedIndex = list.Items.IndexOf(label);
-        All(pick).OfType<Button>().Single(b => b.Text == "Use").PerformClick();
+        Program.Descendants(pick).OfType<Button>().Single(b => b.Text == "Use").PerformClick();
     });
 
     [Fact]
@@ -20,10 +18,10 @@ public class InputFormTests
         using var form = new InputForm(engine, PadStyle.Xbox);
         form.Show();
         Pick("Z");
-        Support.Answer<ConflictForm>(ask => All(ask).OfType<Button>().Single(b => b.Text == "Swap").PerformClick());
+        Support.Answer<ConflictForm>(ask => Program.Descendants(ask).OfType<Button>().Single(b => b.Text == "Swap").PerformClick());
         Named(form, "Player 1 A (keyboard) pick from list").PerformClick();
         Assert.Equal(("Z", "X"), (Named(form, "Player 1 A (keyboard)").Text, Named(form, "Player 1 B (keyboard)").Text));
-        All(form).OfType<Button>().Single(b => b.Text == "Save").PerformClick();
+        Program.Descendants(form).OfType<Button>().Single(b => b.Text == "Save").PerformClick();
         var keybinds = File.ReadAllText(Path.Combine(engine, "keybinds.ini"));
         Assert.Contains("[player1]\na       = Z\nb       = X\n", keybinds);
         Assert.Contains("[player2]\na       = X\nb       = Z\n", keybinds);
@@ -37,7 +35,7 @@ public class InputFormTests
         Pick("ZL");
         Named(form, "Player 1 L (controller) pick from list").PerformClick();
         Assert.Equal("ZL", Named(form, "Player 1 L (controller)").Text);
-        All(form).OfType<Button>().Single(b => b.Text == "Save").PerformClick();
+        Program.Descendants(form).OfType<Button>().Single(b => b.Text == "Save").PerformClick();
         Assert.Contains("Controls = DpadUp, DpadDown, DpadLeft, DpadRight, Back, Start, B, A, Y, X, L2, R1\n", File.ReadAllText(Path.Combine(engine, "config.ini")));
     });
 

@@ -16,11 +16,9 @@ public class LauncherFormTests
         return (controller, form);
     }
 
-    private static void Click(Control form, string text) => All(form).OfType<Button>().Single(b => b.Text == text).PerformClick();
+    private static void Click(Control form, string text) => Program.Descendants(form).OfType<Button>().Single(b => b.Text == text).PerformClick();
 
-    private static string Status(Control form) => All(form).OfType<TextBox>().Single(t => t.AccessibleName == "Launcher status").Text;
-
-    private static IEnumerable<Control> All(Control root) => root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
+    private static string Status(Control form) => Program.Descendants(form).OfType<TextBox>().Single(t => t.AccessibleName == "Launcher status").Text;
 
     [Fact]
     public void AnEditAppliedReachesTheStoreAndConfigIni() => Support.Ui(() =>

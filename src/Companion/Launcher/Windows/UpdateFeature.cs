@@ -16,7 +16,7 @@ public static class UpdateFeature
         {
             var release = await Task.Run(() => Read(feed));
             if (release is null || form.IsDisposed) return;
-            var actionBar = Descendants(form).OfType<FlowLayoutPanel>()
+            var actionBar = Program.Descendants(form).OfType<FlowLayoutPanel>()
                 .First(panel => panel.Controls.OfType<Button>().Any(button => button.AccessibleName == "Play"));
             var link = new LinkLabel
             {
@@ -49,7 +49,4 @@ public static class UpdateFeature
         }
         catch (Exception) { return null; }
     }
-
-    private static IEnumerable<Control> Descendants(Control root) =>
-        root.Controls.Cast<Control>().SelectMany(child => new[] { child }.Concat(Descendants(child)));
 }
