@@ -67,6 +67,16 @@ public class SoundtrackTests
     }
 
     [Fact]
+    public async Task AFolderHoldingALinkIsRefused()
+    {
+        var folder = Folder(Pack);
+        using (var link = System.Diagnostics.Process.Start("ln", $"-s \"{Path.Combine(folder, "iog_msu1-1.pcm")}\" \"{Path.Combine(folder, "iog_msu1-3.pcm")}\""))
+            link.WaitForExit();
+        var error = await Assert.ThrowsAsync<InvalidDataException>(() => SoundtrackService.ImportAsync(folder, engine));
+        Assert.Equal("Soundtrack paths must not contain symbolic links or junctions.", error.Message);
+    }
+
+    [Fact]
     public async Task AnImportedPackIsEnabledAndOriginalAudioRestored()
     {
         var pack = await SoundtrackService.ImportAsync(Folder(Pack), engine);
