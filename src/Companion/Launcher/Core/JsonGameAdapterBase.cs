@@ -44,24 +44,15 @@ public sealed class JsonProfileStore(string directory)
         return new(values, Revision(bytes));
     }
 
-    /// <summary>Replaces the file atomically, under a lock, when its revision is still the
-    /// expected one; otherwise throws SettingsConflictException and writes nothing.</summary>
+    /// <summary>Replaces the file atomically (InputFiles.AtomicWrite), under a lock, when its
+    /// revision is still the expected one; otherwise throws SettingsConflictException and writes
+    /// nothing.</summary>
     public void Write(IReadOnlyDictionary<string, JsonElement> values, string expectedRevision)
     {
         Directory.CreateDirectory(directory);
         using var lockFile = new FileStream(Path.Combine(directory, "settings.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
         if (Read().Revision != expectedRevision) throw new SettingsConflictException();
-        var temp = FilePath + "." + Guid.NewGuid().ToString("N") + ".tmp";
-        try
-        {
-            using (var output = new FileStream(temp, FileMode.CreateNew, FileAccess.Write, FileShare.None))
-            {
-                output.Write(JsonSerializer.SerializeToUtf8Bytes(values, new JsonSerializerOptions { WriteIndented = true }));
-                output.Flush(true);
-            }
-            File.Move(temp, FilePath, true);
-        }
-        finally { if (File.Exists(temp)) File.Delete(temp); }
+        InputFiles.AtomicWrite(FilePath, JsonSerializer.SerializeToUtf8Bytes(values, new JsonSerializerOptions { WriteIndented = true }));
     }
 
     private static string Revision(byte[]? bytes) => bytes is null ? "missing" : Convert.ToHexString(SHA256.HashData(bytes));

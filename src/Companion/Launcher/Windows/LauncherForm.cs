@@ -18,6 +18,8 @@ public sealed class LauncherForm : Form
     private readonly Button apply;
     private readonly Button revert;
     private string message = "";
+    // The readiness of the applied settings, which edits leave as they are.
+    private string readiness = "";
     private bool syncing;
 
     public LauncherForm(LauncherController controller)
@@ -202,17 +204,17 @@ public sealed class LauncherForm : Form
             }
         }
         finally { syncing = false; }
+        try { readiness = controller.CheckReady().Summary; }
+        catch (Exception error) { readiness = error.Message; }
         RefreshStatus();
     }
 
     private void RefreshStatus()
     {
-        apply.Enabled = revert.Enabled = controller.HasChanges;
-        string summary;
-        try { summary = controller.CheckReady().Summary; }
-        catch (Exception error) { summary = error.Message; }
-        status.Text = string.Join(Environment.NewLine, new[] { summary, message,
-            controller.HasChanges ? "Unapplied changes: Apply to save them, or Revert." : "" }.Where(x => x.Length > 0));
+        var changed = controller.HasChanges;
+        apply.Enabled = revert.Enabled = changed;
+        status.Text = string.Join(Environment.NewLine, new[] { readiness, message,
+            changed ? "Unapplied changes: Apply to save them, or Revert." : "" }.Where(x => x.Length > 0));
     }
 
     private void ShowPage(int index)
