@@ -167,7 +167,7 @@ internal sealed class InputForm : Form
     }
 
     /// <summary>A binding's button, which captures, and its "…" button, which picks from a list.
-    /// An index below 0 appends to a shortcut's chords.</summary>
+    /// An index below 0 appends to a whole row's chords and picks a slotted shortcut's one.</summary>
     private Button BindingRow(Panel body, BindingSlot slot, int index, int y, int x, int width = 0)
     {
         var u = Font.Height;
@@ -185,7 +185,8 @@ internal sealed class InputForm : Form
     private Label RowLabel(string text, int y, int width, Color? color = null, int x = 0) =>
         new() { Text = text, Location = new Point(x + Font.Height / 2, y + Font.Height / 4), Size = new Size(width - Font.Height / 2, Font.Height * 3 / 2), ForeColor = color ?? TextColor, UseMnemonic = false, AutoEllipsis = true };
 
-    private int Index(BindingSlot slot, int index) => index >= 0 ? index : model.Hotkeys[slot.HotkeyId].Count;
+    private int Index(BindingSlot slot, int index) =>
+        index >= 0 ? index : HotkeyCatalog.Find(slot.HotkeyId).Slot >= 0 ? 0 : model.Hotkeys[slot.HotkeyId].Count;
 
     private void CaptureBinding(BindingSlot slot, int index)
     {

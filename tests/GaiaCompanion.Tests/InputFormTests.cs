@@ -28,6 +28,22 @@ public class InputFormTests
     });
 
     [Fact]
+    public void SwappingAOneChordShortcutTradesItsChordAndSavesBothIntoConfigIni() => Support.Ui(() =>
+    {
+        using var form = new InputForm(engine, PadStyle.Xbox);
+        form.Show();
+        Program.Descendants(form).OfType<TabControl>().Single().SelectedIndex = 2;
+        Pick("F3");
+        Support.Answer<ConflictForm>(ask => Program.Descendants(ask).OfType<Button>().Single(b => b.Text == "Swap").PerformClick());
+        Named(form, "Save state 3 (keyboard shortcut) pick from list").PerformClick();
+        Assert.Equal(("F3", "Shift+F3"), (Named(form, "Save state 3 (keyboard shortcut)").Text, Named(form, "Load state 3 (keyboard shortcut)").Text));
+        Program.Descendants(form).OfType<Button>().Single(b => b.Text == "Save").PerformClick();
+        var config = File.ReadAllText(Path.Combine(engine, "config.ini"));
+        Assert.Contains("SaveState = Shift+F1,Shift+F2,F3,", config);
+        Assert.Contains("LoadState = F1,F2,Shift+F3,", config);
+    });
+
+    [Fact]
     public void AControllerButtonChosenFromTheListIsSavedIntoConfigIni() => Support.Ui(() =>
     {
         using var form = new InputForm(engine, PadStyle.Nintendo);
