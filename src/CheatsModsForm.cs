@@ -380,7 +380,7 @@ internal sealed class CheatsModsForm : Form
         // changed language is enough to count as a change, even when every mod value matches.
         var dirty = LanguageDirty || values.Any(pair => pair.Value.GetRawText() != saved.Values[pair.Key].GetRawText());
         apply.Enabled = revert.Enabled = dirty;
-        if (dirty) Report("Unapplied changes. Apply to use them on the next launch, or Revert to reload native settings.");
+        Report(dirty ? "Unapplied changes. Apply to use them on the next launch, or Revert to reload native settings." : "");
     }
 
     private void Report(string text, bool error = false)
@@ -467,9 +467,9 @@ internal sealed class CheatsModsForm : Form
             NativeModSettings.Apply(engineDirectory, Values(), saved!.Revision);
             if (changingLanguage) NativeModSettings.ApplyLanguage(engineDirectory, SelectedLanguage, pickedRoms);
             // Reload clears pickedRoms and resets the draft from disk. The report after it
-            // replaces Reload's own status message.
+            // replaces Reload's own status message, unless Reload reported an error.
             Reload();
-            Report("Native mod settings saved. Launch the game to use them. Existing saves, soundtrack and button bindings were preserved.");
+            if (status.ForeColor == Muted) Report("Native mod settings saved. Launch the game to use them. Existing saves, soundtrack and button bindings were preserved.");
         }
         catch (Exception exception) { Report(exception.Message, true); }
     }

@@ -43,7 +43,17 @@ internal static class Program
 
                 IReadOnlyList<string> failures = form.RenderSmokeTest(args[smokeTest + 1]);
                 // Prints a JSON summary for scripts reading standard output.
-                Console.WriteLine(JsonSerializer.Serialize(new { passed = true, pages = failures.Count }));
+                Console.WriteLine(JsonSerializer.Serialize(new
+                {
+                    passed = failures.Count == 0,
+                    pages = Directory.GetFiles(args[smokeTest + 1], "*.png").Length,
+                    failures
+                }));
+                if (failures.Count != 0)
+                {
+                    // Throwing sends this to the catch below, so the process exits with 1.
+                    throw new InvalidOperationException("Launcher smoke test failed.");
+                }
             }
             else
             {

@@ -92,10 +92,10 @@ public static class SoundtrackActivation
     public static void Enable(string engineDirectory, string packDirectory)
     {
         // The trailing separator keeps sibling folders such as companion-packs-old outside the
-        // prefix. It also rejects the root itself, because GetFullPath of a folder carries no
-        // trailing separator.
+        // prefix. It also rejects the root itself, because the pack's trailing separators are
+        // trimmed.
         var root = System.IO.Path.GetFullPath(System.IO.Path.Combine(engineDirectory, "msu1", "companion-packs")) + System.IO.Path.DirectorySeparatorChar;
-        var pack = System.IO.Path.GetFullPath(packDirectory);
+        var pack = System.IO.Path.GetFullPath(packDirectory).TrimEnd(System.IO.Path.DirectorySeparatorChar, System.IO.Path.AltDirectorySeparatorChar);
         if (!pack.StartsWith(root, System.StringComparison.OrdinalIgnoreCase) || !System.IO.Directory.Exists(pack)) { throw new System.IO.InvalidDataException("Select a soundtrack installed by this Companion importer."); }
         if (System.IO.File.GetAttributes(pack).HasFlag(System.IO.FileAttributes.ReparsePoint)) { throw new System.IO.InvalidDataException("Soundtrack folders cannot be links."); }
         Edit(engineDirectory, true, pack);
@@ -130,11 +130,12 @@ public static class SoundtrackActivation
         if (Value(body, key) is null) { body = body.TrimEnd() + newline + $"{key} = {encoded}" + newline + newline; }
         else
         {
-            // Keeps the key's indentation and any text from the first # onward, and replaces only
-            // the value.
+            // Keeps the key's indentation and any text from the first # after a quoted value
+            // onward, and replaces only the value.
             body = System.Text.RegularExpressions.Regex.Replace(body, $@"(?m)^([ \t]*{System.Text.RegularExpressions.Regex.Escape(key)}[ \t]*=)[^\r\n]*", m =>
             {
-                var comment = m.Value.IndexOf('#');
+                var quoted = System.Text.RegularExpressions.Regex.Match(m.Value[m.Groups[1].Length..], @"^[ \t]*""(?:\\.|[^""\\])*""");
+                var comment = m.Value.IndexOf('#', m.Groups[1].Length + quoted.Length);
                 return $"{m.Groups[1].Value} {encoded}" + (comment < 0 ? "" : " " + m.Value[comment..]);
             });
         }

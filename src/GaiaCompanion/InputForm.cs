@@ -395,7 +395,7 @@ internal sealed class InputForm : Form
         return failures;
     }
 
-    private static IEnumerable<string> LayoutFailures(Control parent, string where)
+    internal static IEnumerable<string> LayoutFailures(Control parent, string where)
     {
         var shown = parent.Controls.Cast<Control>().Where(c => c.Visible).ToList();
         foreach (var child in shown)
@@ -404,6 +404,8 @@ internal sealed class InputForm : Form
                 yield return $"{where}: {Describe(child)} is clipped by {Describe(parent)}";
             foreach (var sibling in shown.Skip(shown.IndexOf(child) + 1).Where(s => s.Bounds.IntersectsWith(child.Bounds)))
                 yield return $"{where}: {Describe(child)} overlaps {Describe(sibling)}";
+            // A spin box lays out its own text box and buttons; Mono lets the two overlap.
+            if (child is UpDownBase) continue;
             foreach (var failure in LayoutFailures(child, where)) yield return failure;
         }
     }

@@ -105,12 +105,16 @@ public class LauncherFormTests
     {
         using var form = new LauncherForm(new LauncherController(new GameAdapter(data)));
         var folder = Path.Combine(Support.Scratch(), "smoke");
-        var files = form.RenderSmokeTest(folder);
-        Assert.Equal(5, files.Count);
+        Assert.Empty(form.RenderSmokeTest(folder));
+        var files = Directory.GetFiles(folder).OrderBy(file => file).ToArray();
+        Assert.Equal(5, files.Length);
         Assert.All(files, file => Assert.True(new FileInfo(file).Length > 0));
         using (var page = Image.FromFile(files[4])) Assert.Equal(form.ClientSize, page.Size);
         var error = Assert.Throws<InvalidOperationException>(() => form.RenderSmokeTest(folder));
         Assert.Equal("Supply a fresh smoke-test directory.", error.Message);
+        // A control laid over the pages is reported on every page.
+        form.Controls.Add(new Label { Text = "Over", Bounds = new Rectangle(0, 0, 2000, 20) });
+        Assert.Equal(5, form.RenderSmokeTest(Path.Combine(Support.Scratch(), "smoke")).Count(failure => failure.Contains("Label 'Over' is clipped")));
     });
 
     /// <summary>An integration whose launch plan needs no ROM: the real one verifies the

@@ -379,7 +379,7 @@ internal sealed class SoundtrackForm : Form
             progress.Value = value.TotalBytes > 0
                 ? (int)Math.Clamp(value.BytesCompleted * 100 / value.TotalBytes, 0, 100)
                 : 0;
-            Report($"{value.Phase} · {value.TracksCompleted}/{value.TotalTracks} tracks\n{value.FileName}");
+            Report($"{value.Phase} · {value.TracksCompleted}/{value.TotalTracks} tracks\r\n{value.FileName}");
         });
         // Import failures and cancellation propagate to RunAsync. A failure to enable is caught
         // below, so a verified pack still gets listed.
@@ -392,7 +392,7 @@ internal sealed class SoundtrackForm : Form
         }
         catch (Exception exception)
         {
-            message = $"Imported {result.TrackCount} verified tracks, but could not enable them: {exception.Message}\nThe installed pack is preserved. Select it here and try Use imported soundtrack again.";
+            message = $"Imported {result.TrackCount} verified tracks, but could not enable them: {exception.Message}\r\nThe installed pack is preserved. Select it here and try Use imported soundtrack again.";
         }
         // The refresh ignores the token, so a late Cancel cannot hide a pack that already finished
         // importing. Passing the new directory selects it.

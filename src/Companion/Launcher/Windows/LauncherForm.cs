@@ -291,21 +291,22 @@ public sealed class LauncherForm : Form
         RefreshStatus();
     }
 
-    /// <summary>Shows each page in turn and saves a PNG of the window for each.</summary>
+    /// <summary>Shows each page in turn, saves a PNG of the window for each and returns the
+    /// controls each page clips or overlaps.</summary>
     public IReadOnlyList<string> RenderSmokeTest(string directory)
     {
         if (Directory.Exists(directory) && Directory.EnumerateFileSystemEntries(directory).Any())
             throw new InvalidOperationException("Supply a fresh smoke-test directory.");
         Directory.CreateDirectory(directory);
         Show();
-        var files = new List<string>();
+        var failures = new List<string>();
         for (var i = 0; i < pages.Count; i++)
         {
             ShowPage(i);
-            files.Add(Path.Combine(directory, $"{i + 1:00}-{pages[i].Name.ToLowerInvariant()}.png"));
-            SaveScreenshot(this, files[i]);
+            SaveScreenshot(this, Path.Combine(directory, $"{i + 1:00}-{pages[i].Name.ToLowerInvariant()}.png"));
+            failures.AddRange(InputForm.LayoutFailures(this, pages[i].Name));
         }
-        return files;
+        return failures;
     }
 
     /// <summary>Saves the window as it stands on screen: Mono's DrawToBitmap paints a control
