@@ -314,8 +314,8 @@ public sealed class InputFiles
 
         for (int p = 0; p < 2; p++)
         {
-            var ns = p + 1;
-            var section = "player" + ns;
+            var number = p + 1;
+            var section = "player" + number;
             // keybinds.ini may omit any row; the default stays in the array it started as.
             for (int i = 0; i < 12; i++)
             {
@@ -347,10 +347,10 @@ public sealed class InputFiles
                 }
             }
             // Only 0 to 2 are taken; anything else keeps the default.
-            if (int.TryParse(config.Get("Controller", "SourceP" + ns), System.Globalization.NumberStyles.Integer,
+            if (int.TryParse(config.Get("Controller", "SourceP" + number), System.Globalization.NumberStyles.Integer,
                              System.Globalization.CultureInfo.InvariantCulture, out int src) && src >= 0 && src <= 2)
                 m.Source[p] = src;
-            var enable = config.Get("GamepadMap", "EnableGamepad" + ns);
+            var enable = config.Get("GamepadMap", "EnableGamepad" + number);
             // Any value but "1" or "true", such as "yes", turns the controller off.
             if (enable != null) m.Gamepad[p] = enable == "1" || enable.Equals("true", StringComparison.OrdinalIgnoreCase);
         }
@@ -378,10 +378,10 @@ public sealed class InputFiles
                             && Chord.Normalize(parts[d.Slot]) is { } c ? new List<string> { c } : new List<string>());
                 }
             }
-            string pl = config.Get("GamepadMap", group.Key);
-            if (pl != null)
+            string padLine = config.Get("GamepadMap", group.Key);
+            if (padLine != null)
             {
-                var parts = pl.Split(',');
+                var parts = padLine.Split(',');
                 foreach (var d in group)
                 {
                     // An entry without a slot reads the first item.

@@ -638,9 +638,9 @@ internal sealed class CaptureForm : Form
         // have closed the form at its key-down.
         if (hotkey && pendingModifier is not null)
         {
-            var base_ = KeyCatalog.ByName(pendingModifier)!;
+            var modifier = KeyCatalog.ByName(pendingModifier)!;
             pendingModifier = null;
-            Finish(base_.Hotkey!);
+            Finish(modifier.Hotkey!);
             return true;
         }
 
