@@ -259,7 +259,7 @@ internal sealed class CheatsModsForm : Form
         // Throws if no item carries the requested code. Inside Reload that ends in the catch and
         // shows the error in the status box.
         language.SelectedItem = language.Items.Cast<LanguageChoice>()
-            .First(x => x.Code == select || (x.Code == "original" && select == "original"));
+            .First(x => x.Code == select);
         syncing = wasSyncing;
         // With no ROM known, the label shows where to get or put one instead of an empty list.
         languageRoms.Text = found.Count == 0

@@ -238,7 +238,7 @@ public sealed class GameAdapter(string? dataRoot = null)
     {
         // Validation runs before the lock is taken, so invalid input never creates the profile
         // folder.
-        var errors = Companion.Launcher.Core.OptionValidation.Validate(Definition, values)
+        var errors = OptionValidation.Validate(Definition, values)
             .Concat(ValidateCustom(profile, values)).ToArray();
         if (errors.Length > 0) throw new SettingsValidationException(errors);
         Directory.CreateDirectory(ProfileDirectory(profile));

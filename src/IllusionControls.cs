@@ -236,7 +236,7 @@ public sealed class IniText
                 {
                     // A comment right after the value gets one space before it; an existing
                     // gap is kept as it was.
-                    int gap = after.Substring(0, h).Length - after.Substring(0, h).TrimEnd().Length;
+                    int gap = h - after.Substring(0, h).TrimEnd().Length;
                     suffix = (gap == 0 ? " " : "") + after.Substring(h - gap);
                 }
             }

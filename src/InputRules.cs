@@ -177,7 +177,7 @@ public static class InputRules
     /// never trades with a pad shortcut.
     /// </summary>
     public static bool SameFamily(BindingSlot a, BindingSlot b)
-        => (a.Kind is "key" or "pad") == (b.Kind is "key" or "pad") && a.Kind == b.Kind;
+        => a.Kind == b.Kind;
 
     static void Remove(InputModel m, BindingSlot s, string binding)
     {

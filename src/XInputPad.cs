@@ -19,8 +19,7 @@ static internal partial class XInputPad {
     /// </summary>
     public static IEnumerable<int> Connected() {
         for (int i = 0; i < 4; i++) {
-            short _lx, _ly;
-            if (Read(i, out _lx, out _ly) is not null) yield return i;
+            if (Read(i, out _, out _) is not null) yield return i;
         }
     }
 

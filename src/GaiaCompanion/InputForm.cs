@@ -1,6 +1,3 @@
-using System.Runtime.InteropServices;
-using System.Runtime.Versioning;
-
 namespace GaiaCompanion;
 
 /// <summary>The Controls window: each player's keyboard and controller bindings, and the
