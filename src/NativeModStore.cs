@@ -1,7 +1,7 @@
 using System.Diagnostics;
+using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.Json;
-using System.Text.Json.Nodes;
 using Companion.Launcher.Core;
 
 public sealed record NativeModField(string Package, string Feature, string ValueKey, OptionDefinition Option);
@@ -9,15 +9,15 @@ public sealed record NativeModSnapshot(Dictionary<string, JsonElement> Values, s
 
 internal static class RunningImage
 {
-    [System.Runtime.InteropServices.DllImport("kernel32.dll", SetLastError = true)]
+    [DllImport("kernel32.dll", SetLastError = true)]
     private static extern nint OpenProcess(uint access, bool inherit, int pid);
 
-    [System.Runtime.InteropServices.DllImport("kernel32.dll", CharSet = System.Runtime.InteropServices.CharSet.Unicode, SetLastError = true)]
-    private static extern bool QueryFullProcessImageNameW(nint process, int flags, System.Text.StringBuilder name, ref int size);
+    [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
+    private static extern bool QueryFullProcessImageNameW(nint process, int flags, StringBuilder name, ref int size);
 
-    [System.Runtime.InteropServices.DllImport("kernel32.dll")]
+    [DllImport("kernel32.dll")]
     private static extern bool GetExitCodeProcess(nint process, out uint code);
-    [System.Runtime.InteropServices.DllImport("kernel32.dll")]
+    [DllImport("kernel32.dll")]
     private static extern bool CloseHandle(nint handle);
 
     public static bool IsRunning(string executable)
@@ -33,7 +33,7 @@ internal static class RunningImage
                 {
                     // Error 87 means the process exited after it was listed, so it is skipped. Any
                     // other failure, such as access denied, counts as running.
-                    if (System.Runtime.InteropServices.Marshal.GetLastWin32Error() == 87)
+                    if (Marshal.GetLastWin32Error() == 87)
                         continue;
 
                     return true;
@@ -41,7 +41,7 @@ internal static class RunningImage
                 try
                 {
                     // 32768 characters fits the longest extended-length path.
-                    var path = new System.Text.StringBuilder(32768);
+                    var path = new StringBuilder(32768);
                     var size = path.Capacity;
                     // If the path can't be read, the process counts as running while its exit code
                     // is 259 (STILL_ACTIVE) or can't be read.
