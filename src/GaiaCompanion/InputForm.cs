@@ -4,11 +4,11 @@ namespace GaiaCompanion;
 /// shortcuts, read from and saved to keybinds.ini and config.ini beside the game.</summary>
 internal sealed class InputForm : Form
 {
-    private static readonly Color Background = ColorTranslator.FromHtml("#101A23");
-    private static readonly Color Surface = ColorTranslator.FromHtml("#1B2B37");
-    private static readonly Color Accent = ColorTranslator.FromHtml("#D7B46A");
-    private static readonly Color TextColor = ColorTranslator.FromHtml("#F2EBDD");
-    private static readonly Color Muted = ColorTranslator.FromHtml("#A7B5BD");
+    internal static readonly Color Background = ColorTranslator.FromHtml("#101A23");
+    internal static readonly Color Surface = ColorTranslator.FromHtml("#1B2B37");
+    internal static readonly Color Accent = ColorTranslator.FromHtml("#D7B46A");
+    internal static readonly Color TextColor = ColorTranslator.FromHtml("#F2EBDD");
+    internal static readonly Color Muted = ColorTranslator.FromHtml("#A7B5BD");
 
     private static readonly string[] Devices = ["Keyboard and controller", "Controller", "Keyboard", "Neither"];
 
@@ -439,8 +439,8 @@ internal sealed class CaptureForm : Form
         this.style = style;
         Text = "Change binding";
         Font = font;
-        BackColor = ColorTranslator.FromHtml("#1B2B37");
-        ForeColor = ColorTranslator.FromHtml("#F2EBDD");
+        BackColor = InputForm.Surface;
+        ForeColor = InputForm.TextColor;
         FormBorderStyle = FormBorderStyle.FixedDialog;
         MaximizeBox = MinimizeBox = false;
         ShowInTaskbar = false;
@@ -460,7 +460,7 @@ internal sealed class CaptureForm : Form
             Padding = new Padding(padding * 3 / 2),
             WrapContents = false
         };
-        layout.Controls.Add(new Label { Text = title, AutoSize = true, Font = new Font(font.FontFamily, font.Size * 1.4f, FontStyle.Bold), ForeColor = ColorTranslator.FromHtml("#D7B46A"), UseMnemonic = false });
+        layout.Controls.Add(new Label { Text = title, AutoSize = true, Font = new Font(font.FontFamily, font.Size * 1.4f, FontStyle.Bold), ForeColor = InputForm.Accent, UseMnemonic = false });
         layout.Controls.Add(new Label
         {
             Text = pad ? "Press a controller button (hold LT first for an LT + button chord)…" : hotkey ? "Press a key, with Shift, Ctrl or Alt if you like…" : "Press a key…",
@@ -473,7 +473,7 @@ internal sealed class CaptureForm : Form
         {
             AutoSize = true,
             MaximumSize = new Size(padding * 26, 0),
-            ForeColor = ColorTranslator.FromHtml("#A7B5BD"),
+            ForeColor = InputForm.Muted,
             UseMnemonic = false,
             Margin = new Padding(0, padding / 2, 0, 0)
         };
@@ -739,8 +739,8 @@ internal sealed class PickForm : Form
         this.items = items;
         Text = $"Pick · {title}";
         Font = font;
-        BackColor = ColorTranslator.FromHtml("#1B2B37");
-        ForeColor = ColorTranslator.FromHtml("#F2EBDD");
+        BackColor = InputForm.Surface;
+        ForeColor = InputForm.TextColor;
         StartPosition = FormStartPosition.CenterParent;
         ShowInTaskbar = false;
         MinimizeBox = MaximizeBox = false;
@@ -749,7 +749,7 @@ internal sealed class PickForm : Form
         ClientSize = new Size(padding * 24, padding * 26);
 
         list.Dock = DockStyle.Fill;
-        list.BackColor = ColorTranslator.FromHtml("#101A23");
+        list.BackColor = InputForm.Background;
         list.ForeColor = ForeColor;
         list.BorderStyle = BorderStyle.None;
         list.IntegralHeight = false;
@@ -811,8 +811,8 @@ internal sealed class ConflictForm : Form
     {
         Text = "Already in use";
         Font = font;
-        BackColor = ColorTranslator.FromHtml("#1B2B37");
-        ForeColor = ColorTranslator.FromHtml("#F2EBDD");
+        BackColor = InputForm.Surface;
+        ForeColor = InputForm.TextColor;
         FormBorderStyle = FormBorderStyle.FixedDialog;
         StartPosition = FormStartPosition.CenterParent;
         ShowInTaskbar = false;
@@ -829,7 +829,7 @@ internal sealed class ConflictForm : Form
             WrapContents = false
         };
         layout.Controls.Add(new Label { Text = message, AutoSize = true, MaximumSize = new Size(padding * 30, 0), UseMnemonic = false });
-        layout.Controls.Add(new Label { Text = (canSwap ? "Swap gives the other binding your old key. " : "") + "Replace takes it away from the other binding.", AutoSize = true, MaximumSize = new Size(padding * 30, 0), ForeColor = ColorTranslator.FromHtml("#A7B5BD"), UseMnemonic = false, Margin = new Padding(0, padding / 2, 0, 0) });
+        layout.Controls.Add(new Label { Text = (canSwap ? "Swap gives the other binding your old key. " : "") + "Replace takes it away from the other binding.", AutoSize = true, MaximumSize = new Size(padding * 30, 0), ForeColor = InputForm.Muted, UseMnemonic = false, Margin = new Padding(0, padding / 2, 0, 0) });
         var buttons = new FlowLayoutPanel { AutoSize = true, Margin = new Padding(0, padding, 0, 0) };
         Button? swap = null;
         if (canSwap)
