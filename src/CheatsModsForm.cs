@@ -108,8 +108,8 @@ internal sealed class CheatsModsForm : Form
                 {
                     var number = new NumericUpDown
                     {
-                        Minimum = (decimal)(field.Option.Minimum ?? 0),
-                        Maximum = (decimal)(field.Option.Maximum ?? 999),
+                        Minimum = field.Option.Minimum ?? 0,
+                        Maximum = field.Option.Maximum ?? 999,
                         Width = 174,
                         BackColor = Surface,
                         ForeColor = TextColor,

@@ -253,10 +253,9 @@ public static partial class SoundtrackService
                     var length = new FileInfo(path).Length;
                     expanded = checked(expanded + length);
                     if (length > MaxTrackBytes || expanded > MaxExpandedBytes) throw new InvalidDataException("Soundtrack exceeds its size limit.");
-                    var captured = path;
                     // Links are checked again at open time, because the path may change after
                     // enumeration.
-                    inputs.Add(new(rel, length, () => { RejectLinks(captured); return new FileStream(captured, FileMode.Open, FileAccess.Read, FileShare.Read, 1 << 18, true); }));
+                    inputs.Add(new(rel, length, () => { RejectLinks(path); return new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 1 << 18, true); }));
                 }
             }
         }
